@@ -436,14 +436,12 @@ public class QueryParser
 	{
 		XmlElement el;
 
-		// groupingList always holds at least one entry after parsing, so this qualifier appears
-		// even without a group by clause, with one empty value.
+		// Only a query with a group by clause has this qualifier.
 		if (p.groupingList.Count != 0)
 		{
 			XmlNode groupNode = queryNode.AppendChild(doc.CreateElement("qualifier"));
 			el = doc.CreateElement("name");
-			// Group-by values are emitted under a qualifier named "order by".
-			el.InnerText = "order by";
+			el.InnerText = "group by";
 			groupNode.AppendChild(el);
 
 			foreach (string s in p.groupingList)

@@ -97,6 +97,16 @@ class SQLParser
 						else
 							tabs += input + " ";
 						break;
+					case "group":
+					case "order":
+						if (bc == 0)
+						{
+							tableList.Add(tabs.TrimEnd(' '));
+							st = (input.ToLower() == "group") ? StatementMode.GROUPBY : StatementMode.ORDERBY;
+						}
+						else
+							tabs += input + " ";
+						break;
 					case ",":
 						if (bc == 0)
 						{
@@ -194,6 +204,7 @@ class SQLParser
 						break;
 
 					case "order":
+						groupingList.Add(groupBy.TrimEnd(' '));
 						st = StatementMode.ORDERBY;
 						break;
 
@@ -209,24 +220,20 @@ class SQLParser
 			}
 		}
 
-		// Closes whatever clause was still open when tokens ran out, and every later one, so each
-		// list ends with a final, possibly empty, entry.
+		// Closes the one clause still open when tokens ran out with its final entry.
 		if (st ==  StatementMode.FROM)
 		{
 			tableList.Add(tabs.TrimEnd(' '));
-			st = StatementMode.WHERE;
 		}
 
 		if (st == StatementMode.WHERE)
 		{
 			whereClause.Add(wher.TrimEnd(' '));
-			st = StatementMode.GROUPBY;
 		}
 
 		if (st == StatementMode.GROUPBY)
 		{
 			groupingList.Add(groupBy.TrimEnd(' '));
-			st = StatementMode.ORDERBY;
 		}
 	}
 
