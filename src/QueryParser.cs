@@ -455,6 +455,71 @@ public class QueryParser
 
 	public string TransformDocument()
 	{
-		return null;
+		sql = query_to_sql(xmldoc.DocumentElement);
+		return sql;
+	}
+
+	// The reverse of SQLToXML: reads its layout back into SQL text, clause by clause.
+	private string query_to_sql(XmlNode queryNode)
+	{
+		string cols = "";
+		string tabs = "";
+		string rest = "";
+
+		foreach (XmlNode n in queryNode.ChildNodes)
+		{
+			switch (n.Name)
+			{
+				case "column":
+					cols = append(cols, ", ", name_to_sql(n));
+					break;
+				case "table":
+					tabs = append(tabs, ", ", name_to_sql(n));
+					break;
+				case "operator":
+				case "operator_group":
+					rest += " WHERE " + cond_to_sql(n, null);
+					break;
+				case "qualifier":
+					string vals = "";
+					foreach (XmlNode v in n.SelectNodes("value")) vals = append(vals, ", ", v.InnerText);
+					rest += " " + n["name"].InnerText.ToUpper() + " " + vals;
+					break;
+			}
+		}
+
+		return queryNode["type"].InnerText.ToUpper() + " " + cols + " FROM " + tabs + rest;
+	}
+
+	private string name_to_sql(XmlNode n)
+	{
+		string s = n["name"].InnerText;
+		if (n["table"] != null) s = n["table"].InnerText + "." + s;
+		if (n["alias"] != null) s += " " + n["alias"].InnerText;
+		return s;
+	}
+
+	// An operator of type "group" has no joiner of its own and takes the one of the
+	// operator_group around it.
+	private string cond_to_sql(XmlNode n, string joiner)
+	{
+		string s = "";
+
+		if (n.Name == "operator_group" || n.Attributes["type"].Value == "group")
+		{
+			if (n.Name == "operator_group") joiner = n.Attributes["joiner"].Value;
+			foreach (XmlNode c in n.ChildNodes) s = append(s, " " + joiner + " ", cond_to_sql(c, joiner));
+			return (n.Name == "operator" || n.ParentNode.Name == "query") ? s : "(" + s + ")";
+		}
+
+		XmlNode p2 = n.SelectSingleNode("param[@num='2']");
+		s = n.SelectSingleNode("param[@num='1']").InnerText + " " + n["name"].InnerText + " ";
+		if (n.Attributes["type"].Value == "multiple") return s + "(" + query_to_sql(p2["query"]) + ")";
+		return s + p2.InnerText;
+	}
+
+	private string append(string list, string separator, string item)
+	{
+		return (list == "") ? item : list + separator + item;
 	}
 }
