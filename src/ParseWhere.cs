@@ -95,8 +95,9 @@ class ParseWhere
 
 		string [] tokens = expr.Split(' ');
 
-		// A condition needs at least two words, and three unless the second is IN; the IN subquery
-		// is the text between the first '(' and the last ')'.
+		// A condition needs at least two words, and three unless the second is IN; the second operand
+		// is every word from the third on, and the IN subquery is the text between the first '(' and
+		// the last ')'.
 		if (tokens[1].ToUpper() == "IN")
 		{
 			new_node.name1 = tokens[0];
@@ -106,7 +107,7 @@ class ParseWhere
 		else
 		{
 			new_node.name1 = tokens[0];
-			new_node.name2 = tokens[2];
+			new_node.name2 = String.Join(" ", tokens, 2, tokens.Length - 2);
 			new_node.oper = tokens[1];
 		}
 

@@ -257,6 +257,7 @@ class SQLParser
 					if (bracket == 0)
 					{
 						elements.Add(token);
+						operat = 0;
 						if (source[i] == ',')
 						{
 							token = "" + source[i];
@@ -273,7 +274,7 @@ class SQLParser
 				if ((source[i] == '=') || (source[i] == '<') || (source[i] == '>') || (source[i] == '!'))
 				{
 					// A run of comparison characters such as "<=" or "!=" becomes one token;
-					// operat marks that such a run is open until the next ordinary character.
+					// operat marks that such a run is open until the next ordinary character or split.
 					if ((bracket == 0) && (operat == 0))
 					{
 						elements.Add(token);
@@ -299,6 +300,12 @@ class SQLParser
 				else
 				if (source[i] == '(')
 				{
+					if (operat == 1)
+					{
+						elements.Add(token);
+						token = "";
+						operat = 0;
+					}
 					token += "(";
 					bracket++;
 				}

@@ -77,12 +77,13 @@ public class QueryParserTests
 		Assert.Equal(xml, Xml(new QueryParser(sql).XmlDoc));
 	}
 
-	// Table names and aliases come back in place, and conditions in brackets where they group
-	// but not at the top of a query.
+	// Table names and aliases come back in place, conditions in brackets where they group but
+	// not at the top of a query, and a bracketed expression after an operator whole.
 	[Theory]
 	[InlineData("select a from t where a = 1 and (b = 2 or c = 3)", "SELECT a FROM t WHERE a = 1 AND (b = 2 OR c = 3)")]
 	[InlineData("select a from t where (a = 1 and b = 2) or c = 3", "SELECT a FROM t WHERE (a = 1 AND b = 2) OR c = 3")]
 	[InlineData("select t.a, b c, t.d e from tab t, tab2 where a = b or c <> d", "SELECT t.a, b c, t.d e FROM tab t, tab2 WHERE a = b OR c <> d")]
+	[InlineData("select a from t where a = (b + 1) and c=(2)", "SELECT a FROM t WHERE a = (b + 1) AND c = (2)")]
 	public void TurnsBackIntoSqlThatParsesTheSame(string sql, string back)
 	{
 		XmlDocument doc = new QueryParser(sql).XmlDoc;
