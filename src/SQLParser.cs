@@ -167,7 +167,7 @@ class SQLParser
 							st = StatementMode.GROUPBY;
 						}
 						else
-							tabs += input + " ";
+							wher += input + " ";
 						break;
 
 					case "order":
@@ -177,7 +177,7 @@ class SQLParser
 							st = StatementMode.ORDERBY;
 						}
 						else
-							tabs += input + " ";
+							wher += input + " ";
 						break;
 						
 					case "(":
