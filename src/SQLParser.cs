@@ -221,6 +221,11 @@ class SQLParser
 		}
 
 		// Closes the one clause still open when tokens ran out with its final entry.
+		if (st == StatementMode.SELECT)
+		{
+			columnList.Add(temp.TrimEnd(' '));
+		}
+
 		if (st ==  StatementMode.FROM)
 		{
 			tableList.Add(tabs.TrimEnd(' '));
