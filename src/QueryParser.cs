@@ -225,22 +225,22 @@ public class QueryParser
 		Console.WriteLine("Array Nodes:");
 		if (pw.whereClauseNodes != null)
 		{
-			// xg works as a stack of open XML elements; new operators attach to its top and xg[0]
-			// ends up as the root appended to the query.
-			ArrayList xg = new ArrayList();
+			// xmlNodes works as a stack of open XML elements; new operators attach to its top and
+			// xmlNodes[0] ends up as the root appended to the query.
+			ArrayList xmlNodes = new ArrayList();
 			XmlElement ap = null;
-			// pr records, per tree level, how many open entries were pushed when that level was
+			// prev_rem records, per tree level, how many open entries were pushed when that level was
 			// last visited; depth is capped at 100 levels.
-			int[] pr = new Int32[100];
+			int[] prev_rem = new Int32[100];
 			int prev_lev = 0; 
 			// Nodes arrive in preorder from ParseWhere, so a drop in levelNumber means a subtree
-			// has just been finished and its open entries must be popped from xg.
+			// has just been finished and its open entries must be popped from xmlNodes.
 			foreach (Node nd in pw.whereClauseNodes)
 			{
 				int range = 0;
 				// range sums the pushes of every deeper level being left, e.g. moving from level 2
-				// back to level 0 with pr[0]=1 and pr[1]=2 gives range 3.
-				for (int i = nd.levelNumber; i < prev_lev; i++) range += pr[i];
+				// back to level 0 with prev_rem[0]=1 and prev_rem[1]=2 gives range 3.
+				for (int i = nd.levelNumber; i < prev_lev; i++) range += prev_rem[i];
 				Console.WriteLine("");
 				Console.WriteLine("  --> condition   : " + nd.condition);
 				Console.WriteLine("  --> name1       : " + nd.name1);
@@ -248,8 +248,8 @@ public class QueryParser
 				Console.WriteLine("  --> oper        : " + nd.oper);
 				Console.WriteLine("  --> levelNumber : " + nd.levelNumber);
 				Console.WriteLine("  --> prev_lev    : " + prev_lev);
-				Console.WriteLine("  --> prev_rem    : " + pr[nd.levelNumber]);
-				Console.WriteLine("  --> xmlNodes    : " + xg.Count);
+				Console.WriteLine("  --> prev_rem    : " + prev_rem[nd.levelNumber]);
+				Console.WriteLine("  --> xmlNodes    : " + xmlNodes.Count);
 				Console.WriteLine("  --> range       : " + range);
 				Console.WriteLine("  --> subselect   : " + nd.subselect);
 
@@ -263,10 +263,10 @@ public class QueryParser
 					{
 						// Pops the entries opened by the finished subtree, keeping the last one so
 						// the parent is still on top.
-						xg.RemoveRange(xg.Count - 1 - range, range);
+						xmlNodes.RemoveRange(xmlNodes.Count - 1 - range, range);
 						rem = 1;
 					}
-					pr[nd.levelNumber] = rem;
+					prev_rem[nd.levelNumber] = rem;
 					prev_lev = nd.levelNumber;
 
 
@@ -310,11 +310,11 @@ public class QueryParser
 
 					// A leaf with no open parent at its level becomes a root of its own instead of
 					// being appended.
-					if (nd.levelNumber == 0 || nd.levelNumber > xg.Count)
-						xg.Add(op);
+					if (nd.levelNumber == 0 || nd.levelNumber > xmlNodes.Count)
+						xmlNodes.Add(op);
 					else
 					{
-						ap = (XmlElement)xg[xg.Count - (1 + rem)];
+						ap = (XmlElement)xmlNodes[xmlNodes.Count - (1 + rem)];
 						ap.AppendChild(op);
 					}
 				}
@@ -327,29 +327,29 @@ public class QueryParser
 
 					if (nd.levelNumber < prev_lev)
 					{
-						xg.RemoveRange(xg.Count - 1 - range, range);
+						xmlNodes.RemoveRange(xmlNodes.Count - 1 - range, range);
 						XmlElement og = doc.CreateElement("operator");
 						og.SetAttribute("type", "group");
 						// Index Count-2 reaches past the group just closed to its enclosing
 						// element.
-						ap = (XmlElement)xg[xg.Count - 2];
+						ap = (XmlElement)xmlNodes[xmlNodes.Count - 2];
 						ap.AppendChild(og);
-						xg.Add(og);
-						pr[nd.levelNumber] = 2;
+						xmlNodes.Add(og);
+						prev_rem[nd.levelNumber] = 2;
 					}
-					else pr[nd.levelNumber] = 1;
+					else prev_rem[nd.levelNumber] = 1;
 					prev_lev = nd.levelNumber;
 
 					XmlElement oa = doc.CreateElement("operator_group");
 					oa.SetAttribute("joiner", nd.condition);
 
-					if (nd.levelNumber == 0 || nd.levelNumber > xg.Count)
-						xg.Add(oa);
+					if (nd.levelNumber == 0 || nd.levelNumber > xmlNodes.Count)
+						xmlNodes.Add(oa);
 					else
 					{
-						ap = (XmlElement)xg[xg.Count - 1];
+						ap = (XmlElement)xmlNodes[xmlNodes.Count - 1];
 						ap.AppendChild(oa);
-						xg.Add(oa);
+						xmlNodes.Add(oa);
 					}
 				}
 
@@ -364,33 +364,33 @@ public class QueryParser
 
 					if (nd.levelNumber < prev_lev)
 					{
-						xg.RemoveRange(xg.Count - 1 - range, range);
+						xmlNodes.RemoveRange(xmlNodes.Count - 1 - range, range);
 						XmlElement og = doc.CreateElement("operator");
 						og.SetAttribute("type", "group");
-						ap = (XmlElement)xg[xg.Count - 2];
+						ap = (XmlElement)xmlNodes[xmlNodes.Count - 2];
 						ap.AppendChild(og);
-						xg.Add(og);
-						pr[nd.levelNumber] = 3;
+						xmlNodes.Add(og);
+						prev_rem[nd.levelNumber] = 3;
 					}
-					else pr[nd.levelNumber] = 2;
+					else prev_rem[nd.levelNumber] = 2;
 					prev_lev = nd.levelNumber;
 
 					XmlElement oa = doc.CreateElement("operator_group");
 					oa.SetAttribute("joiner", nd.condition);
 
-					if (nd.levelNumber == 0) xg.Add(oa);
+					if (nd.levelNumber == 0) xmlNodes.Add(oa);
 					else
 					{
-						ap = (XmlElement)xg[xg.Count - 1];
+						ap = (XmlElement)xmlNodes[xmlNodes.Count - 1];
 						ap.AppendChild(oa);
-						xg.Add(oa);
+						xmlNodes.Add(oa);
 					}
 
 					XmlElement ob = doc.CreateElement("operator");
 					ob.SetAttribute("type", "group");
-					ap = (XmlElement)xg[xg.Count - 1];
+					ap = (XmlElement)xmlNodes[xmlNodes.Count - 1];
 					ap.AppendChild(ob);
-					xg.Add(ob);
+					xmlNodes.Add(ob);
 				}
 
 				else 
@@ -403,31 +403,31 @@ public class QueryParser
 
 					if (nd.levelNumber < prev_lev)
 					{
-						xg.RemoveRange(xg.Count - 1 - range, range);
+						xmlNodes.RemoveRange(xmlNodes.Count - 1 - range, range);
 					}
 					prev_lev = nd.levelNumber;
-					pr[nd.levelNumber] = 2;
+					prev_rem[nd.levelNumber] = 2;
 
 					XmlElement oa = doc.CreateElement("operator_group");
 					oa.SetAttribute("joiner", nd.condition);
 
-					if (nd.levelNumber == 0) xg.Add(oa);
+					if (nd.levelNumber == 0) xmlNodes.Add(oa);
 					else
 					{
-						ap = (XmlElement)xg[xg.Count - 1];
+						ap = (XmlElement)xmlNodes[xmlNodes.Count - 1];
 						ap.AppendChild(oa);
-						xg.Add(oa);
+						xmlNodes.Add(oa);
 					}
 
 					XmlElement ob = doc.CreateElement("operator");
 					ob.SetAttribute("type", "group");
-					ap = (XmlElement)xg[xg.Count - 1];
+					ap = (XmlElement)xmlNodes[xmlNodes.Count - 1];
 					ap.AppendChild(ob);
-					xg.Add(ob);
+					xmlNodes.Add(ob);
 				}
 			}
 
-			ap = (XmlElement)xg[0];
+			ap = (XmlElement)xmlNodes[0];
 			queryNode.AppendChild(ap);
 		}
 	}
