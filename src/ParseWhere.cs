@@ -60,8 +60,7 @@ class ParseWhere
 			// subtree is attached like a single condition.
 			if (t[0] == '(')
 			{
-				SQLParser s = null;
-				s = new SQLParser("select * from dummy where " + t.Substring(1, t.Length - 2));
+				SQLParser s = new SQLParser("select * from dummy where " + t.Substring(1, t.Length - 2));
 				Node new_tr = null;
 				foreach (string s1 in s.whereClause)
 				{
